@@ -1,0 +1,22 @@
+using DRANOTRA.Core.Logging;
+
+namespace DRANOTRA.Core.MaxBridge;
+
+/// <summary>
+/// Both commands return a string. layerName may be null, and material conversion is off by default.
+/// </summary>
+public interface IMaxBridgeService
+{
+    string SendMergeCommand(
+        string scriptsFolder,
+        string maxFilePath,
+        string libraryRootPath,
+        string engineName,
+        bool convertMaterials = false);
+
+    string SendGroupImportCommand(
+        string scriptsFolder,
+        IReadOnlyList<(string MaxPath, string DatablockName, bool IsPlantDataBlock)> items,
+        string engineName,
+        string? layerName);
+}
