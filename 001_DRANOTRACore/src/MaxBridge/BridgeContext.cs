@@ -91,7 +91,7 @@ internal static class BridgeContext
         }
     }
 
-    static byte[] Decode(string text)
+    internal static byte[] Decode(string text)
     {
         // Converts base64url to base64 and restores the padding: 22 chars get "==" to reach 24,
         // while 24 get none.

@@ -16,7 +16,7 @@ public interface IMaxBridgeService
 
     string SendGroupImportCommand(
         string scriptsFolder,
-        IReadOnlyList<(string MaxPath, string DatablockName, bool IsPlantDataBlock)> items,
+        IReadOnlyList<(string filePath, string libraryRootPath, bool convertMaterials)> items,
         string engineName,
         string? layerName);
 }

@@ -206,7 +206,7 @@ namespace DRANOTRA.Core.Services
             return new PresetSpeciesMatch
             {
                 Species = species,
-                Kind = genus.Count > 0 ? PresetMatchKind.Genus : PresetMatchKind.Missing,
+                Kind = genus.Count > 0 ? PresetMatchKind.Substitute : PresetMatchKind.Missing,
                 Assets = genus
             };
         }
@@ -243,7 +243,7 @@ namespace DRANOTRA.Core.Services
             return sb.ToString();
         }
 
-        // ----- Espécies similares (fallback de Exact → Genus → Missing) ---
+        // ----- Espécies similares (fallback de Exact → Substitute → Missing) ---
         //
         // Para cada espécie ausente, escolhe os ativos disponíveis de espécie
         // PARECIDA (mesmo Tipo de Planta da camada, porte e tags de visual

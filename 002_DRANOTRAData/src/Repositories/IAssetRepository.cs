@@ -48,8 +48,8 @@ public interface IAssetRepository
     /// <summary>Guarda los tags del motor de IA para un asset y lo marca como procesado.</summary>
     Task SaveAiTagsAsync(string library, string internalKey, List<string> newTags);
 
-    /// <summary>Devuelve (<c>pending</c>, <c>total</c>) de assets para el indexado con IA.</summary>
-    Task<(int pending, int total)> GetAiIndexStatusAsync();
+    /// <summary>Devuelve (<c>Total</c>, <c>Indexed</c>) de assets para el indexado con IA.</summary>
+    Task<(int Total, int Indexed)> GetAiIndexStatusAsync();
 
     /// <summary>
     /// Aplica tags basados en palabras clave del filepath a los assets de la BD.

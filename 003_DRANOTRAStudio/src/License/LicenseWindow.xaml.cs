@@ -67,7 +67,7 @@ namespace DRANOTRA.Studio.License
                     StatusSubtitleText.Text = LocalizationManager.Get("LIC_Expired");
                     break;
 
-                case LicenseStatus.TrialActive:
+                case LicenseStatus.Trial:
                     BuyPanel.Visibility = Visibility.Visible;
                     ActivationPanel.Visibility = Visibility.Visible;
                     // During a trial the buy button is the main action, so activation gets the
@@ -88,7 +88,7 @@ namespace DRANOTRA.Studio.License
                     StatusSubtitleText.Text = LocalizationManager.Get("LIC_TrialExpired");
                     break;
 
-                case LicenseStatus.InternetRequired:
+                case LicenseStatus.NeedsInternet:
                     RetryPanel.Visibility = Visibility.Visible;
                     // Trial users and key holders get different wording for the same offline
                     // state.
@@ -320,7 +320,7 @@ namespace DRANOTRA.Studio.License
 
             // RefreshView never touches MessageText, so the message is set or hidden afterwards.
             RefreshView();
-            if (status.Status == LicenseStatus.InternetRequired)
+            if (status.Status == LicenseStatus.NeedsInternet)
                 ShowMessage(LocalizationManager.Get("LIC_SemInternet"), isError: true);
             else
                 MessageText.Visibility = Visibility.Collapsed;

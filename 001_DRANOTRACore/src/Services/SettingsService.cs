@@ -1,0 +1,35 @@
+using System.IO;
+using System.Text.Json;
+using DRANOTRA.Core.Interfaces;
+using DRANOTRA.Core.Models;
+
+namespace DRANOTRA.Core.Services
+{
+    /// <summary>
+    /// Guarda as configuracoes num unico arquivo JSON (AppPaths.SettingsPath).
+    /// </summary>
+    public class SettingsService : ISettingsService
+    {
+        private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
+
+        public SettingsModel Load()
+        {
+            try
+            {
+                if (File.Exists(AppPaths.SettingsPath))
+                    return JsonSerializer.Deserialize<SettingsModel>(File.ReadAllText(AppPaths.SettingsPath), JsonOptions) ?? new SettingsModel();
+            }
+            catch (Exception)
+            {
+                // Arquivo ilegivel: volta aos valores padrao.
+            }
+            return new SettingsModel();
+        }
+
+        public void Save(SettingsModel settings)
+        {
+            Directory.CreateDirectory(AppPaths.DataFolder);
+            File.WriteAllText(AppPaths.SettingsPath, JsonSerializer.Serialize(settings, JsonOptions));
+        }
+    }
+}
