@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.Json;
 using DRANOTRA.Core.Interfaces;
+using DRANOTRA.Core.MaxBridge;
 using DRANOTRA.Core.Models;
 
 namespace DRANOTRA.Core.Services
@@ -30,6 +31,16 @@ namespace DRANOTRA.Core.Services
         {
             Directory.CreateDirectory(AppPaths.DataFolder);
             File.WriteAllText(AppPaths.SettingsPath, JsonSerializer.Serialize(settings, JsonOptions));
+        }
+
+        /// <summary>
+        /// The bridge script shipped in the program's MaxScripts folder, or null when it is missing.
+        /// The listener is self-contained, so it is also the bridge script.
+        /// </summary>
+        public static string? FindBridgeScript(string baseDirectory)
+        {
+            var script = Path.Combine(baseDirectory, "MaxScripts", MaxScriptInstaller.ListenerFileName);
+            return File.Exists(script) ? script : null;
         }
     }
 }
