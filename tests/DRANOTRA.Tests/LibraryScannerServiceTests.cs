@@ -70,7 +70,10 @@ public class LibraryScannerServiceTests
     [Fact]
     public async Task RescanKeepsUserChoicesAndDropsDeletedModels()
     {
-        await ScanAndSyncAsync();
+        var betula = (await ScanAndSyncAsync()).Single(a => a.InternalKey == "Arvores/Betula_pendula");
+        var collections = new CollectionRepository();
+        var collection = await collections.CreateAsync("Rescan");
+        await collections.AddAssetAsync(collection.Id, betula.Id);
         await _repository.SetFavoriteAsync(_library, "Arvores/Acer_palmatum_01", true);
         await _repository.SetTagsAsync(_library, "Arvores/Acer_palmatum_01", new List<string> { "bordo" });
         await _repository.SetManualThumbnailAsync(_library, "Arvores/Acer_palmatum_01", "/chosen.png");
@@ -83,6 +86,7 @@ public class LibraryScannerServiceTests
         Assert.True(acer.IsFavorite);
         Assert.Equal("bordo", Assert.Single(acer.Metadata.Tags));
         Assert.Equal("/chosen.png", acer.Metadata.ThumbnailPath);
+        Assert.Equal(0, (await collections.GetAllAsync()).Single(c => c.Id == collection.Id).AssetCount);
     }
 
     [Fact]

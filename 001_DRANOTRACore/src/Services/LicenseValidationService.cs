@@ -15,7 +15,7 @@ namespace DRANOTRA.Core.Services
     public class LicenseValidationService : ILicenseValidationService
     {
         /// <summary>Placeholder for the vendor's server; DRANOTRA_LICENSE_URL overrides it.</summary>
-        public const string DefaultServerUrl = "https://license.example/api/";
+        private const string DefaultServerUrl = "https://license.example/api/";
 
         private static readonly HttpClient HttpClient = new() { Timeout = TimeSpan.FromSeconds(15) };
         private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);

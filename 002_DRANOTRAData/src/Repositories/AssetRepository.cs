@@ -107,6 +107,8 @@ namespace DRANOTRA.Data.Repositories
 
             // 폴더에서 사라진 에셋은 DB에서도 제거 (컬렉션 멤버십 포함)
             var stale = existing.Values.Where(e => !scannedKeys.Contains(e.InternalKey)).ToList();
+            var staleIds = stale.Select(e => e.Id).ToList();
+            db.CollectionAssets.RemoveRange(db.CollectionAssets.Where(ca => staleIds.Contains(ca.AssetEntityId)));
             // An empty scan result removes every stored asset of this library.
             db.Assets.RemoveRange(stale);
 

@@ -165,9 +165,10 @@ public partial class DashboardPage : Page
         int totalFavs   = summaries.Sum(s => s.FavoriteCount);
 
         var settings = _settingsService.Load();
-        // Any one of the five paths being non-blank marks libraries as configured. Whitespace-only
-        // counts as unset.
+        // A configured library slot, or any one of the five fixed paths being non-blank, marks
+        // libraries as configured. Whitespace-only counts as unset.
         bool librariesConfiguradas =
+            settings.GetConfiguredLibraries().Count > 0         ||
             !string.IsNullOrWhiteSpace(settings.MaxtreePath)     ||
             !string.IsNullOrWhiteSpace(settings.GlobePlantsPath) ||
             !string.IsNullOrWhiteSpace(settings.ExtraPath01)     ||
