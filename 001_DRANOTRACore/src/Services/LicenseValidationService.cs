@@ -38,6 +38,7 @@ namespace DRANOTRA.Core.Services
             => await PostAsync<LicenseValidationResult>("revalidate", new { licenseKey, hardwareId, nonce })
                ?? new LicenseValidationResult { Offline = true, Message = OfflineMessage };
 
+        // The server answers a deactivation with { "ok": true|false }, the Ok field of TrialResult.
         public async Task<bool> DeactivateAsync(string licenseKey, string hardwareId)
             => (await PostAsync<TrialResult>("deactivate", new { licenseKey, hardwareId }))?.Ok == true;
 
