@@ -20,6 +20,9 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        // GetFolderPath gives "" for a folder that does not exist yet.
+        Directory.CreateDirectory(Path.Combine(Root, "config"));
+        Directory.CreateDirectory(Path.Combine(Root, "data"));
         new AssetRepository().EnsureDatabase();
     }
 
