@@ -37,9 +37,12 @@ public class LibraryScannerServiceTests
     [Fact]
     public async Task ScanFindsAssetsEnginesThumbnailsAndTree()
     {
+        Write("Arvores/Cedrus_deodara_vray5.max", "Arvores/Cedrus_deodara (Corona).max", "Arvores/Cedrus_deodara_Corona.jpg",
+              "Arvores/Betula_pendula_preview.jpg", "Arvores/casca.jpg", "Arvores/Juglans_regia.max",
+              "Palmeiras/Corona7/Phoenix_roebelenii.max", "Palmeiras/VRay/Phoenix_roebelenii.max");
         var result = new LibraryScannerService().Scan(_root, _library);
 
-        Assert.Equal((4, 7, 3), (result.FolderCount, result.FileCount, result.AssetCount));
+        Assert.Equal((6, 15, 6), (result.FolderCount, result.FileCount, result.AssetCount));
         Assert.Equal(new[] { "Arbustos", "Arvores", "Palmeiras" }, result.Root.Children.Select(c => c.Name));
         Assert.Equal(Path.Combine(_root, "Arbustos", "Buxus"), Assert.Single(result.Root.Children[0].Children).FullPath);
 
@@ -53,12 +56,22 @@ public class LibraryScannerServiceTests
 
         var betula = assets["Arvores/Betula_pendula"];
         Assert.Equal("Unknown", Assert.Single(betula.Files).RenderEngine);
-        Assert.Equal(acer.Metadata.ThumbnailPath, betula.Metadata.ThumbnailPath);
+        Assert.Equal(Path.Combine(_root, "Arvores", "Betula_pendula_preview.jpg"), betula.Metadata.ThumbnailPath);
+        Assert.Equal("", assets["Arvores/Juglans_regia"].Metadata.ThumbnailPath);
+
+        var cedrus = assets["Arvores/Cedrus_deodara"];
+        Assert.Equal(new[] { "Corona", "V-Ray" }, cedrus.Files.Select(f => f.RenderEngine).OrderBy(e => e));
+        Assert.Equal(Path.Combine(_root, "Arvores", "Cedrus_deodara_Corona.jpg"), cedrus.Metadata.ThumbnailPath);
+
+        var phoenix = assets["Palmeiras/Phoenix_roebelenii"];
+        Assert.Equal(("Phoenix roebelenii", "Palmeiras"), (phoenix.Name, phoenix.Category));
+        Assert.Equal(new[] { "Corona", "V-Ray" }, phoenix.Files.Select(f => f.RenderEngine).OrderBy(e => e));
+        Assert.Equal(new[] { "Corona7", "VRay" }, result.Root.Children[2].Children.Select(c => c.Name));
 
         var buxus = assets["Arbustos/Buxus/Buxus_sempervirens"];
         Assert.Equal(("Buxus", "FStorm"), (buxus.Category, Assert.Single(buxus.Files).RenderEngine));
         Assert.Equal(Path.Combine(_root, "Arbustos", "Buxus", "preview.png"), buxus.Metadata.ThumbnailPath);
-        Assert.Equal(3, assets.Count);
+        Assert.Equal(6, assets.Count);
     }
 
     [Fact]
