@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using DRANOTRA.Core.Models;
 using DRANOTRA.Core.Services;
 using DRANOTRA.Stubs;
@@ -7,8 +8,8 @@ using DRANOTRA.Stubs;
 namespace DRANOTRA.Tests;
 
 /// <summary>
-/// LicenseService with the real client, against the licensing-server stand-in or against a port
-/// where nothing listens.
+/// LicenseService with the real client, against the licensing-server stand-in, a listener of the
+/// test's own, or a port where nothing listens.
 /// </summary>
 public class LicenseServiceTests : IDisposable
 {
@@ -73,6 +74,31 @@ public class LicenseServiceTests : IDisposable
         Assert.False(result.IsValid);
         Assert.False(result.Offline);
         Assert.Equal(LicenseServerStub.RefusalMessage, result.Message);
+        Assert.Equal(before, File.ReadAllText(AppPaths.SettingsPath));
+    }
+
+    [Fact]
+    public async Task RefusalWithErrorStatusIsTheServersAnswer()
+    {
+        _server = new HttpListener();
+        _server.Prefixes.Add($"http://127.0.0.1:{_port}/");
+        _server.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await _server.GetContextAsync();
+            context.Response.StatusCode = 403;
+            context.Response.ContentType = "application/json";
+            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(
+                "{\"isValid\":false,\"message\":\"Limite de dispositivos\",\"deviceLimitReached\":true,\"activeDevices\":[{\"hardwareId\":\"AAAA-BBBB\",\"activatedAt\":\"2026-01-02\"}]}"));
+            context.Response.Close();
+        });
+        var before = File.ReadAllText(AppPaths.SettingsPath);
+
+        var result = await StartService(withServer: false).ActivateAsync("KEY-1");
+
+        Assert.Equal((false, false, true), (result.IsValid, result.Offline, result.DeviceLimitReached));
+        Assert.Equal("Limite de dispositivos", result.Message);
+        Assert.Equal("AAAA-BBBB", Assert.Single(result.ActiveDevices).HardwareId);
         Assert.Equal(before, File.ReadAllText(AppPaths.SettingsPath));
     }
 

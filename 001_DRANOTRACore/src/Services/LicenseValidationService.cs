@@ -55,8 +55,8 @@ namespace DRANOTRA.Core.Services
                ?? new TrialResult { Offline = true, Message = OfflineMessage };
 
         /// <summary>
-        /// Null when the server can't be reached, times out, answers an error status or an
-        /// unreadable body.
+        /// Null when the server can't be reached, times out, answers a server error (5xx) or an
+        /// unreadable body. A refusal sent with a 4xx status and a readable body is the server's answer.
         /// </summary>
         private async Task<T?> PostAsync<T>(string path, object fields) where T : class
         {
@@ -65,7 +65,7 @@ namespace DRANOTRA.Core.Services
             try
             {
                 using var response = await HttpClient.PostAsJsonAsync(new Uri(_serverUrl, path), body, JsonOptions);
-                response.EnsureSuccessStatusCode();
+                if ((int)response.StatusCode >= 500) return null;
                 return await response.Content.ReadFromJsonAsync<T>(JsonOptions);
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
