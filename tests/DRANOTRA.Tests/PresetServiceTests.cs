@@ -46,7 +46,8 @@ public class PresetServiceTests
                         new PresetSpecies { ScientificName = "Acer palmatum" },
                         new PresetSpecies { ScientificName = "Acer rubrum" },
                         new PresetSpecies { ScientificName = "Jacaranda mimosifolia", Look = { "roxo" }, HeightM = { 10 } },
-                        new PresetSpecies { ScientificName = "Pinus pinea" }
+                        new PresetSpecies { ScientificName = "Pinus pinea" },
+                        new PresetSpecies { ScientificName = "Bordo", Synonyms = { "Acer-palmatum" } }
                     }
                 }
             }
@@ -60,11 +61,12 @@ public class PresetServiceTests
 
         var result = new PresetService().Match(preset, catalogue);
 
-        Assert.Equal(new[] { 1, 1, 1, 1 }, new[] { PresetMatchKind.Exact, PresetMatchKind.Substitute, PresetMatchKind.Similar, PresetMatchKind.Missing }.Select(result.Count));
+        Assert.Equal(new[] { 2, 1, 1, 1 }, new[] { PresetMatchKind.Exact, PresetMatchKind.Substitute, PresetMatchKind.Similar, PresetMatchKind.Missing }.Select(result.Count));
         Assert.Equal("Acer palmatum 01", Assert.Single(result.FindSpecies("acer rubrum")!.Assets).Name);
         var similar = result.FindSpecies("Jacaranda mimosifolia")!;
         Assert.Equal(PresetMatchKind.Similar, similar.Kind);
         Assert.Equal("Tabebuia", Assert.Single(similar.SimilarSpecies));
         Assert.Equal(PresetMatchKind.Missing, result.FindSpecies("Pinus pinea")!.Kind);
+        Assert.Equal(PresetMatchKind.Exact, result.FindSpecies("Bordo")!.Kind);
     }
 }

@@ -51,8 +51,8 @@ public static class AppLogService
                 Entries.RemoveAt(Entries.Count - 1);
         }
 
-        // The file write and the EntryAdded event run after the lock is released, and handlers run
-        // on the logging caller's thread.
+        // The EntryAdded event runs after the lock is released, and handlers run on the logging
+        // caller's thread. The file write takes the lock again, so appends never overlap.
         TryAppendToFile(entry);
         EntryAdded?.Invoke(entry);
     }
@@ -65,7 +65,8 @@ public static class AppLogService
             // One file per local day, named from the entry's timestamp as yyyyMMdd.
             var filePath = Path.Combine(LogsFolder, $"dranotra_{entry.Timestamp:yyyyMMdd}.log");
             var line = $"[{entry.Timestamp:HH:mm:ss}] [{entry.Level}] [{entry.Source}] {entry.Message}{Environment.NewLine}";
-            File.AppendAllText(filePath, line, Encoding.UTF8);
+            lock (SyncLock)
+                File.AppendAllText(filePath, line, Encoding.UTF8);
         }
         catch
         {

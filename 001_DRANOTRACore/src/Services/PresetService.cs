@@ -179,7 +179,7 @@ namespace DRANOTRA.Core.Services
             //    gênero sozinho traria outras espécies do mesmo gênero;
             //    espécie sem candidato exato desce para o GÊNERO.
             var specificTerms = new[] { species.ScientificName }.Concat(species.Synonyms)
-                .Where(t => t.Trim().Contains(' '))
+                .Where(t => Normalize(t).Contains(' '))
                 .Select(Pad)
                 .ToList();
             // Only the first word of each name counts as genus, single-word names included.
