@@ -299,6 +299,9 @@ namespace DRANOTRA.Studio.Collections
 
             _renamingCollectionId = null;
             await RefreshCollectionsAsync();
+            // The collection on show also gets its new name in the header and status.
+            if (_activeCollection is not null && _activeCollection.Id == collection.Id)
+                await LoadCollectionAssetsAsync(_activeCollection);
         }
 
         private async Task CollectionRowClickAsync(Collection collection)
@@ -361,7 +364,8 @@ namespace DRANOTRA.Studio.Collections
         }
 
         /// <summary>
-        /// Blank input is ignored. On success the input box is cleared and the list is refreshed.
+        /// Blank input is ignored. On success the input box is cleared and the list is refreshed;
+        /// a failure is shown in the status bar and the input is kept.
         /// </summary>
         private async Task AddCollectionFromInputAsync()
         {
@@ -369,7 +373,15 @@ namespace DRANOTRA.Studio.Collections
             if (string.IsNullOrWhiteSpace(name))
                 return;
 
-            await _collectionRepository.CreateAsync(name);
+            try
+            {
+                await _collectionRepository.CreateAsync(name);
+            }
+            catch (Exception exception)
+            {
+                StatusText.Text = string.Format(LocalizationManager.Get("LIB_ErroCriarColecaoFormat"), exception.Message);
+                return;
+            }
             NewCollectionTextBox.Clear();
             await RefreshCollectionsAsync();
         }

@@ -32,6 +32,8 @@ namespace DRANOTRA.Studio.Library
         private TreeFilter? _activeTreeFilter;
         private readonly HashSet<string> _activeTags = new(StringComparer.OrdinalIgnoreCase);
         private bool _editingTags;
+        /// <summary>True while ScanAndSyncAsync runs; a scan asked for meanwhile is skipped.</summary>
+        private bool _scanning;
         /// <summary>
         /// Search runs 300 ms after the last keystroke. Stop followed by Start on each change
         /// restarts the countdown.
@@ -95,6 +97,12 @@ namespace DRANOTRA.Studio.Library
         /// </summary>
         private async Task LoadFromCacheAsync()
         {
+            // A running scan rebuilds the tree and the assets itself when it ends.
+            if (_scanning)
+            {
+                return;
+            }
+
             var settings = _settingsService.Load();
             var libraries = settings.GetConfiguredLibraries();
 
@@ -253,6 +261,12 @@ namespace DRANOTRA.Studio.Library
 
         private async Task ScanAndSyncAsync()
         {
+            // A second scan beside the running one would add every library to the tree again.
+            if (_scanning)
+            {
+                return;
+            }
+
             var settings = _settingsService.Load();
             var libraries = settings.GetConfiguredLibraries();
 
@@ -262,6 +276,7 @@ namespace DRANOTRA.Studio.Library
                 return;
             }
 
+            _scanning = true;
             // The tree is cleared before scanning because nodes are added one library at a time as
             // each scan finishes.
             LibraryTree.Items.Clear();
@@ -328,6 +343,7 @@ namespace DRANOTRA.Studio.Library
             StatusText.Text = errors.Count == 0
                 ? resumo
                 : string.Format(LocalizationManager.Get("LIB_ErrosFormat"), resumo, string.Join("; ", errors));
+            _scanning = false;
         }
 
         private void SetCurrentAssets(List<Asset> assets)
@@ -739,7 +755,16 @@ namespace DRANOTRA.Studio.Library
                 return;
             }
 
-            await _collectionRepository.CreateAsync(name);
+            try
+            {
+                await _collectionRepository.CreateAsync(name);
+            }
+            catch (Exception ex)
+            {
+                // The input is kept, so the user can try again.
+                StatusText.Text = string.Format(LocalizationManager.Get("LIB_ErroCriarColecaoFormat"), ex.Message);
+                return;
+            }
             NewCollectionTextBox.Clear();
             await RefreshCollectionsAsync();
         }
@@ -769,9 +794,16 @@ namespace DRANOTRA.Studio.Library
 
         private async Task RenderCollectionChipsAsync(Asset asset)
         {
-            CollectionsChipsPanel.Children.Clear();
-
             var assetCollectionIds = await _collectionRepository.GetCollectionIdsForAssetAsync(asset.Id);
+
+            // The panel is cleared after the query, and only while this asset is still the one
+            // shown, so a slower earlier query neither doubles the chips nor shows stale ones.
+            if (_selectedAsset != asset)
+            {
+                return;
+            }
+
+            CollectionsChipsPanel.Children.Clear();
 
             foreach (var collectionId in assetCollectionIds)
             {
@@ -900,7 +932,14 @@ namespace DRANOTRA.Studio.Library
 
         private async Task PersistTagsAsync(Asset asset)
         {
-            await _assetRepository.SetTagsAsync(asset.Library, asset.InternalKey, asset.Metadata.Tags);
+            try
+            {
+                await _assetRepository.SetTagsAsync(asset.Library, asset.InternalKey, asset.Metadata.Tags);
+            }
+            catch (Exception ex)
+            {
+                StatusText.Text = string.Format(LocalizationManager.Get("LIB_ErroSalvarTagsFormat"), ex.Message);
+            }
         }
 
         private void RenderTags(Asset asset)

@@ -37,6 +37,8 @@ namespace DRANOTRA.Studio.Views
         };
 
         private string? _selectedImagePath;
+        /// <summary>True while Analisar_Click runs, so a second analysis never starts beside it.</summary>
+        private bool _isAnalyzing;
         /// <summary>
         /// Holds one entry per rendered plant row, both direct and companion. Export_Click reads
         /// the checkboxes from here, so a checked companion row is exported even while its panel is
@@ -151,29 +153,40 @@ namespace DRANOTRA.Studio.Views
                 return;
             }
 
-            _selectedImagePath = dialog.FileName;
             var bitmap = new BitmapImage();
-            bitmap.BeginInit();
-            bitmap.UriSource = new Uri(_selectedImagePath);
-            // OnLoad decodes the whole file during EndInit, so the file is not held open
-            // afterwards.
-            bitmap.CacheOption = BitmapCacheOption.OnLoad;
-            bitmap.EndInit();
+            try
+            {
+                bitmap.BeginInit();
+                bitmap.UriSource = new Uri(dialog.FileName);
+                // OnLoad decodes the whole file during EndInit, so the file is not held open
+                // afterwards, and an undecodable file throws here.
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.EndInit();
+            }
+            catch (Exception ex)
+            {
+                // The previous image, if any, stays selected.
+                AnalysisStatusText.Text = string.Format(LocalizationManager.Get("AI_ErroAbrirImagemFormat"), ex.Message);
+                AnalysisStatusText.Visibility = Visibility.Visible;
+                return;
+            }
 
+            _selectedImagePath = dialog.FileName;
             ReferenceImage.Source = bitmap;
             ReferenceImage.Visibility = Visibility.Visible;
             NoImageText.Visibility = Visibility.Collapsed;
-            AnalyzeButton.IsEnabled = true;
+            AnalyzeButton.IsEnabled = !_isAnalyzing;
             // A new image resets the stepper to step 1, even if later steps had been reached.
             UpdateStepper(1);
         }
 
         private void KeywordHintTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // Once an image is chosen, the button stays enabled whatever the text. Without an
-            // image, it is enabled only when the keyword has non-blank characters.
-            AnalyzeButton.IsEnabled = _selectedImagePath != null
-                || !string.IsNullOrWhiteSpace(KeywordHintTextBox.Text);
+            // While an analysis runs the button stays disabled. Otherwise, once an image is chosen,
+            // it stays enabled whatever the text; without an image, it is enabled only when the
+            // keyword has non-blank characters.
+            AnalyzeButton.IsEnabled = !_isAnalyzing && (_selectedImagePath != null
+                || !string.IsNullOrWhiteSpace(KeywordHintTextBox.Text));
         }
 
         private async void Analisar_Click(object sender, RoutedEventArgs e)
@@ -181,12 +194,13 @@ namespace DRANOTRA.Studio.Views
             string keyword = KeywordHintTextBox.Text.Trim();
             // This repeats the TextChanged guard because the "Analisar novamente" button also
             // calls this handler.
-            if (_selectedImagePath == null && string.IsNullOrWhiteSpace(keyword))
+            if (_isAnalyzing || (_selectedImagePath == null && string.IsNullOrWhiteSpace(keyword)))
             {
                 return;
             }
 
             var settings = _settingsService.Load();
+            _isAnalyzing = true;
             AnalyzeButton.IsEnabled = false;
             AnalysisStatusText.Visibility = Visibility.Visible;
             StartSpinner();
@@ -235,6 +249,7 @@ namespace DRANOTRA.Studio.Views
             finally
             {
                 StopSpinner();
+                _isAnalyzing = false;
                 AnalyzeButton.IsEnabled = true;
             }
         }

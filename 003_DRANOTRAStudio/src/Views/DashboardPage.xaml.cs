@@ -49,9 +49,9 @@ public partial class DashboardPage : Page
         _rotationTimer.Tick += (_, _) => RotatePhrases();
 
         // Loaded fires each time the page enters the visual tree, so stats reload on every visit.
-        // The timer starts only after they finish. Stopping it on Unloaded keeps it from ticking
-        // while the page is off screen.
-        Loaded   += async (_, _) => { await LoadStatsAsync(); _rotationTimer.Start(); };
+        // The timer starts only after they finish, and only if the page is still loaded by then.
+        // Stopping it on Unloaded keeps it from ticking while the page is off screen.
+        Loaded   += async (_, _) => { await LoadStatsAsync(); if (IsLoaded) _rotationTimer.Start(); };
         Unloaded += (_, _)        => _rotationTimer.Stop();
     }
 
