@@ -5,6 +5,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using DRANOTRA.Core.Localization;
 using DRANOTRA.Core.Models;
 using DRANOTRA.Core.Logging;
 using DRANOTRA.Core.MaxBridge;
@@ -48,12 +49,12 @@ public class GeminiImageAnalysisService : IImageAnalysisService
     {
         if (string.IsNullOrWhiteSpace(apiKey))
         {
-            throw new InvalidOperationException(Core.Localization.CoreText.Get("CORE_GeminiSemChave"));
+            throw new InvalidOperationException(CoreText.Get("CORE_GeminiSemChave"));
         }
 
         if (!File.Exists(imagePath))
         {
-            throw new FileNotFoundException(Core.Localization.CoreText.Get("CORE_ImagemNaoEncontrada"), imagePath);
+            throw new FileNotFoundException(CoreText.Get("CORE_ImagemNaoEncontrada"), imagePath);
         }
 
         var imageBytes = await File.ReadAllBytesAsync(imagePath);
@@ -72,7 +73,7 @@ public class GeminiImageAnalysisService : IImageAnalysisService
     {
         if (string.IsNullOrWhiteSpace(apiKey))
         {
-            throw new InvalidOperationException(Core.Localization.CoreText.Get("CORE_GeminiSemChave"));
+            throw new InvalidOperationException(CoreText.Get("CORE_GeminiSemChave"));
         }
 
         // An empty list returns at once without a network call.
@@ -117,8 +118,8 @@ public class GeminiImageAnalysisService : IImageAnalysisService
             // pra exibir uma mensagem clara em vez de "limite de frequência" genérico.
             if (responseText.Contains("PerDay", StringComparison.OrdinalIgnoreCase))
             {
-                AppLogService.Error("Gemini", Core.Localization.CoreText.Format("CORE_LogCotaModeloFormat", model));
-                throw new GeminiQuotaExhaustedException(Core.Localization.CoreText.Format("CORE_CotaModeloFormat", model));
+                AppLogService.Error("Gemini", CoreText.Format("CORE_LogCotaModeloFormat", model));
+                throw new GeminiQuotaExhaustedException(CoreText.Format("CORE_CotaModeloFormat", model));
             }
 
             // This is reached only when the body does not mention PerDay, so a daily quota error
@@ -127,7 +128,7 @@ public class GeminiImageAnalysisService : IImageAnalysisService
                  response.StatusCode == HttpStatusCode.ServiceUnavailable) &&
                 attempt < MaxRateLimitRetries)
             {
-                AppLogService.Warning("Gemini", Core.Localization.CoreText.Format("CORE_LogLimiteFormat", (int)response.StatusCode, model, attempt + 1, MaxRateLimitRetries));
+                AppLogService.Warning("Gemini", CoreText.Format("CORE_LogLimiteFormat", (int)response.StatusCode, model, attempt + 1, MaxRateLimitRetries));
                 // The wait grows by 15 s each time: 15, 30, 45 and 60 s, so up to 150 s in all
                 // before the fifth reply is handled as a failure.
                 await Task.Delay(TimeSpan.FromSeconds(15 * (attempt + 1)));
@@ -137,8 +138,8 @@ public class GeminiImageAnalysisService : IImageAnalysisService
 
             // Any other status, or 429/503 after four retries, ends here. The exception text
             // carries the whole response body.
-            AppLogService.Error("Gemini", Core.Localization.CoreText.Format("CORE_LogErroApiFormat", (int)response.StatusCode, model));
-            throw new InvalidOperationException(Core.Localization.CoreText.Format("CORE_ErroApiFormat", (int)response.StatusCode, responseText));
+            AppLogService.Error("Gemini", CoreText.Format("CORE_LogErroApiFormat", (int)response.StatusCode, model));
+            throw new InvalidOperationException(CoreText.Format("CORE_ErroApiFormat", (int)response.StatusCode, responseText));
         }
     }
 
@@ -167,7 +168,7 @@ public class GeminiImageAnalysisService : IImageAnalysisService
             "latim, ex: 'Acer palmatum', 'Betula pumila'), sem nome popular nem cultivar entre " +
             "aspas -- bibliotecas de assets 3D (MaxTree, Globe Plants) catalogam as espécies " +
             "exclusivamente pelo nome científico, e a busca na biblioteca do usuário depende disso." +
-            (Core.Localization.CoreText.IsEnglish
+            (CoreText.IsEnglish
                 ? " Escreva os campos 'estilo' e 'densidade' em INGLÊS (ex.: 'English Cottage Garden', " +
                   "'Tropical', 'Minimalist', 'Mediterranean'; densidade 'Low', 'Medium' ou 'High')."
                 : "");
@@ -232,7 +233,7 @@ public class GeminiImageAnalysisService : IImageAnalysisService
             "Você é um especialista em paisagismo para ArchViz. A seguir estão " +
             $"{imagePaths.Count} fotos numeradas de espécies de plantas de uma biblioteca de assets 3D " +
             "(\"Planta 1\", \"Planta 2\", etc, na ordem em que aparecem). Para CADA planta, gere de 3 a 5 " +
-            (Core.Localization.CoreText.IsEnglish
+            (CoreText.IsEnglish
                 ? "palavras-chave curtas em INGLÊS descrevendo: tipo (tree, shrub, palm, grass, climber, " +
                   "flower, succulent, etc), cor predominante da folhagem/flor (ex.: purple flowers, dark green), " +
                   "porte (low, medium ou tall) e formato da copa se for uma árvore/arbusto (ex.: rounded canopy). "
@@ -349,7 +350,7 @@ public class GeminiImageAnalysisService : IImageAnalysisService
         var jsonText = textProperty.GetString();
         if (string.IsNullOrWhiteSpace(jsonText))
         {
-            throw new InvalidOperationException(Core.Localization.CoreText.Get("CORE_RespostaVazia"));
+            throw new InvalidOperationException(CoreText.Get("CORE_RespostaVazia"));
         }
 
         using var parsedDocument = JsonDocument.Parse(jsonText);

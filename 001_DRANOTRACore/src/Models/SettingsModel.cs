@@ -18,8 +18,8 @@ public class SettingsModel
     public string LicenseKey { get; set; } = "";
     /// <summary>Pass emitido pelo licensing-server para essa maquina. Sem ele a ponte de repasse (.ms) nao funciona.</summary>
     public string LicensePass { get; set; } = "";
-    public System.DateTime? LicenseLastValidatedAt { get; set; }
-    public System.DateTime? UpdatePromptAt { get; set; }
+    public DateTime? LicenseLastValidatedAt { get; set; }
+    public DateTime? UpdatePromptAt { get; set; }
     public string UpdatePromptVersion { get; set; } = "";
     /// <summary>Pastas de biblioteca extras (slots fixos sem nome/caminho padrao).</summary>
     public string ExtraPath01 { get; set; } = "";

@@ -43,6 +43,6 @@ namespace DRANOTRA.Core.Services
         /// </summary>
         public PresetSpeciesMatch? FindSpecies(string scientificName)
             => Layers.SelectMany(l => l.Species)
-                     .FirstOrDefault(s => string.Equals(s.Species.ScientificName, scientificName, System.StringComparison.OrdinalIgnoreCase));
+                     .FirstOrDefault(s => string.Equals(s.Species.ScientificName, scientificName, StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -8,6 +8,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using DRANOTRA.Core.MaxBridge;
 using DRANOTRA.Core.Models;
 using DRANOTRA.Core.Services;
@@ -104,7 +106,7 @@ namespace DRANOTRA.Studio.Collections
                 // The active row uses a fixed dark text colour so it stays readable on the accent
                 // background.
                 var rowTextBrush = isActive
-                    ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(16, 18, 20))
+                    ? new SolidColorBrush(Color.FromRgb(16, 18, 20))
                     : (Brush)Application.Current.Resources["DranotraTextPrimaryBrush"];
                 var rowBackground = isActive
                     ? (Brush)Application.Current.Resources["DranotraAccentBrush"]
@@ -283,7 +285,7 @@ namespace DRANOTRA.Studio.Collections
             {
                 textBox.Focus();
                 textBox.SelectAll();
-            }), System.Windows.Threading.DispatcherPriority.Input);
+            }), DispatcherPriority.Input);
 
             return border;
         }
@@ -577,7 +579,7 @@ namespace DRANOTRA.Studio.Collections
 
             try
             {
-                var bitmap = new System.Windows.Media.Imaging.BitmapImage();
+                var bitmap = new BitmapImage();
                 bitmap.BeginInit();
                 // The Uri constructor throws on a relative or malformed path. The catch below
                 // turns that into the no-preview state.
@@ -585,7 +587,7 @@ namespace DRANOTRA.Studio.Collections
                 // OnLoad decodes the whole image during EndInit and releases the file, so the
                 // thumbnail file is not kept open. Load errors also surface inside this try block
                 // instead of later.
-                bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
                 bitmap.EndInit();
 
                 SelectedPreviewImage.Source = bitmap;

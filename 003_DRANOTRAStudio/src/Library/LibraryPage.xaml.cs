@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -5,6 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using DRANOTRA.Core.Logging;
 using DRANOTRA.Core.MaxBridge;
 using DRANOTRA.Core.Models;
 using DRANOTRA.Core.Services;
@@ -16,12 +18,12 @@ namespace DRANOTRA.Studio.Library
 {
     public partial class LibraryPage : Page
     {
-        private readonly DRANOTRA.Core.Services.SettingsService _settingsService = new();
-        private readonly DRANOTRA.Core.Services.LibraryScannerService _scanner = new();
-        private readonly DRANOTRA.Data.Repositories.IAssetRepository _assetRepository = new DRANOTRA.Data.Repositories.AssetRepository();
-        private readonly DRANOTRA.Data.Repositories.ICollectionRepository _collectionRepository = new DRANOTRA.Data.Repositories.CollectionRepository();
-        private readonly DRANOTRA.Core.MaxBridge.IMaxBridgeService _maxBridgeService = new DRANOTRA.Core.MaxBridge.MaxBridgeService();
-        private readonly DRANOTRA.Core.MaxBridge.AssetImportCoordinator _importCoordinator;
+        private readonly SettingsService _settingsService = new();
+        private readonly LibraryScannerService _scanner = new();
+        private readonly IAssetRepository _assetRepository = new AssetRepository();
+        private readonly ICollectionRepository _collectionRepository = new CollectionRepository();
+        private readonly IMaxBridgeService _maxBridgeService = new MaxBridgeService();
+        private readonly AssetImportCoordinator _importCoordinator;
 
         private AssetLibrary _currentLibrary = new();
         private Asset? _selectedAsset;
@@ -174,21 +176,21 @@ namespace DRANOTRA.Studio.Library
         /// assets (sem re-scan): para cada pasta usada por algum asset, garante
         /// que ela exista dentro da arvore vinda da raiz.
         /// </summary>
-        private static DRANOTRA.Core.Models.FolderNode BuildFolderTreeFromAssets(string libraryRoot, List<Asset> assets)
+        private static FolderNode BuildFolderTreeFromAssets(string libraryRoot, List<Asset> assets)
         {
             // Trailing separators are removed so that GetFileName returns the last folder
             // ("D:\Renders\" becomes "D:\Renders", named "Renders"). The trimmed root is also the
             // dictionary key and the prefix used in the checks below.
             string normalizedRoot = libraryRoot.TrimEnd('\\', '/');
-            var root = new DRANOTRA.Core.Models.FolderNode
+            var root = new FolderNode
             {
-                Name = System.IO.Path.GetFileName(normalizedRoot),
+                Name = Path.GetFileName(normalizedRoot),
                 FullPath = normalizedRoot
             };
 
             // Paths are keyed case-insensitively, so "Pista" and "pista" under the same root
             // become one node.
-            var nodeByPath = new Dictionary<string, DRANOTRA.Core.Models.FolderNode>(StringComparer.OrdinalIgnoreCase)
+            var nodeByPath = new Dictionary<string, FolderNode>(StringComparer.OrdinalIgnoreCase)
             {
                 [normalizedRoot] = root
             };
@@ -197,7 +199,7 @@ namespace DRANOTRA.Studio.Library
             {
                 foreach (var file in asset.Files)
                 {
-                    var dirPath = System.IO.Path.GetDirectoryName(file.FilePath);
+                    var dirPath = Path.GetDirectoryName(file.FilePath);
                     // Files with no directory, or outside this library's root, get no folder node.
                     // Their asset still appears under the library node, because that node filters
                     // by library name.
@@ -215,8 +217,8 @@ namespace DRANOTRA.Studio.Library
         }
 
         private static void EnsureFolderPath(
-            DRANOTRA.Core.Models.FolderNode root,
-            Dictionary<string, DRANOTRA.Core.Models.FolderNode> nodeByPath,
+            FolderNode root,
+            Dictionary<string, FolderNode> nodeByPath,
             string libraryRoot,
             string fullDirPath)
         {
@@ -248,7 +250,7 @@ namespace DRANOTRA.Studio.Library
 
                 if (!nodeByPath.TryGetValue(accumulated, out var node))
                 {
-                    node = new DRANOTRA.Core.Models.FolderNode { Name = segment, FullPath = accumulated };
+                    node = new FolderNode { Name = segment, FullPath = accumulated };
                     // Each missing ancestor is created in order from the root down, so a deep path
                     // also creates its parents. Later files reuse them through nodeByPath.
                     current.Children.Add(node);
@@ -286,7 +288,7 @@ namespace DRANOTRA.Studio.Library
             var errors = new List<string>();
             int totalFolders = 0;
             int totalFiles = 0;
-            var watch = System.Diagnostics.Stopwatch.StartNew();
+            var watch = Stopwatch.StartNew();
 
             foreach (var library in libraries)
             {
@@ -315,12 +317,12 @@ namespace DRANOTRA.Studio.Library
                 catch (Exception ex)
                 {
                     errors.Add($"{library.Name}: {ex.Message}");
-                    DRANOTRA.Core.Logging.AppLogService.Error("Scan", string.Format(LocalizationManager.Get("LIB_LogScanFalhaFormat"), library.Name), ex);
+                    AppLogService.Error("Scan", string.Format(LocalizationManager.Get("LIB_LogScanFalhaFormat"), library.Name), ex);
                 }
             }
 
             watch.Stop();
-            DRANOTRA.Core.Logging.AppLogService.Info("Scan",
+            AppLogService.Info("Scan",
                 string.Format(LocalizationManager.Get("LIB_LogScanFormat"), totalFolders, totalFiles, allAssets.Count, watch.Elapsed.TotalSeconds.ToString("F2")));
 
             if (errors.Count == 0)
@@ -602,7 +604,7 @@ namespace DRANOTRA.Studio.Library
                 CollectionsPanel.Children.Add(new TextBlock
                 {
                     Text = LocalizationManager.Get("LIB_NenhumaColecao"),
-                    Foreground = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["DranotraTextSecondaryBrush"],
+                    Foreground = (Brush)Application.Current.Resources["DranotraTextSecondaryBrush"],
                     FontSize = 12,
                     TextWrapping = TextWrapping.Wrap
                 });
@@ -616,7 +618,7 @@ namespace DRANOTRA.Studio.Library
                 // fixed dark brush instead of the theme's primary text.
                 Brush textBrush = active
                     ? new SolidColorBrush(Color.FromRgb(16, 18, 20))
-                    : (Brush)System.Windows.Application.Current.Resources["DranotraTextPrimaryBrush"];
+                    : (Brush)Application.Current.Resources["DranotraTextPrimaryBrush"];
 
                 var grid = new Grid();
                 grid.ColumnDefinitions.Add(new ColumnDefinition());
@@ -657,8 +659,8 @@ namespace DRANOTRA.Studio.Library
                 var row = new Border
                 {
                     Background = active
-                        ? (Brush)System.Windows.Application.Current.Resources["DranotraAccentBrush"]
-                        : (Brush)System.Windows.Application.Current.Resources["DranotraSurfaceLightBrush"],
+                        ? (Brush)Application.Current.Resources["DranotraAccentBrush"]
+                        : (Brush)Application.Current.Resources["DranotraSurfaceLightBrush"],
                     CornerRadius = new CornerRadius(6),
                     Padding = new Thickness(8, 6, 6, 6),
                     Margin = new Thickness(0, 0, 0, 6),
@@ -817,8 +819,8 @@ namespace DRANOTRA.Studio.Library
 
                 var chip = new Border
                 {
-                    Background = (Brush)System.Windows.Application.Current.Resources["DranotraSurfaceLightBrush"],
-                    BorderBrush = (Brush)System.Windows.Application.Current.Resources["DranotraBorderBrush"],
+                    Background = (Brush)Application.Current.Resources["DranotraSurfaceLightBrush"],
+                    BorderBrush = (Brush)Application.Current.Resources["DranotraBorderBrush"],
                     BorderThickness = new Thickness(1),
                     CornerRadius = new CornerRadius(10),
                     Padding = new Thickness(8, 3, 4, 3),
@@ -829,7 +831,7 @@ namespace DRANOTRA.Studio.Library
                 panel.Children.Add(new TextBlock
                 {
                     Text = collection.Name,
-                    Foreground = (Brush)System.Windows.Application.Current.Resources["DranotraTextPrimaryBrush"],
+                    Foreground = (Brush)Application.Current.Resources["DranotraTextPrimaryBrush"],
                     FontSize = 12,
                     VerticalAlignment = VerticalAlignment.Center
                 });
@@ -843,7 +845,7 @@ namespace DRANOTRA.Studio.Library
                     Padding = new Thickness(0),
                     Background = Brushes.Transparent,
                     BorderThickness = new Thickness(0),
-                    Foreground = (Brush)System.Windows.Application.Current.Resources["DranotraTextSecondaryBrush"],
+                    Foreground = (Brush)Application.Current.Resources["DranotraTextSecondaryBrush"],
                     Cursor = Cursors.Hand
                 };
                 removeButton.Click += async (_, _) =>
@@ -988,7 +990,7 @@ namespace DRANOTRA.Studio.Library
         private static Border CreateTagChip(string tag, bool active, string? tooltip, Action? onClick,
             string? removeTooltip = null, Action? onRemove = null)
         {
-            var resources = System.Windows.Application.Current.Resources;
+            var resources = Application.Current.Resources;
             var accent = (Brush)resources["DranotraAccentBrush"];
             var border = active ? accent : (Brush)resources["DranotraBorderBrush"];
 
@@ -1151,7 +1153,7 @@ namespace DRANOTRA.Studio.Library
 
             try
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                Process.Start(new ProcessStartInfo
                 {
                     FileName = "explorer.exe",
                     Arguments = $"/select,\"{firstFile.FilePath}\"",
@@ -1260,7 +1262,7 @@ namespace DRANOTRA.Studio.Library
             return new TextBlock
             {
                 Text = text,
-                Foreground = (Brush)System.Windows.Application.Current.Resources["DranotraTextPrimaryBrush"]
+                Foreground = (Brush)Application.Current.Resources["DranotraTextPrimaryBrush"]
             };
         }
 

@@ -13,7 +13,7 @@ public static class LocalizationManager
     public static string CurrentLanguage { get; private set; } = Portuguese;
 
     // Chave -> string da string table ATUAL (indexada). Rebuildada a cada SetLanguage.
-    private static System.Collections.Generic.Dictionary<string, string> _strings = new();
+    private static Dictionary<string, string> _strings = new();
 
     public static string ResolveLanguage(string? saved)
     {

@@ -321,7 +321,7 @@ namespace DRANOTRA.Studio.Views
 
         // Corresponde espécies identificadas/sugeridas a assets reais (nome, categoria ou metadados), entre
         // TODAS as bibliotecas configuradas — referência visual → correspondência → pronto pra exportar.
-        private async System.Threading.Tasks.Task RenderPlantMatchesAsync(List<string> identifiedSpecies, List<string> companionSpecies)
+        private async Task RenderPlantMatchesAsync(List<string> identifiedSpecies, List<string> companionSpecies)
         {
             var settings = _settingsService.Load();
             var libraries = settings.GetConfiguredLibraries();

@@ -6,6 +6,7 @@ using System.Windows.Threading;
 using DRANOTRA.Core.Models;
 using DRANOTRA.Core.Services;
 using DRANOTRA.Data.Repositories;
+using DRANOTRA.Studio.Localization;
 
 namespace DRANOTRA.Studio.Views;
 
@@ -16,11 +17,11 @@ public partial class DashboardPage : Page
     /// counters are shared by both languages, and the modulo in RotatePhrases keeps them in range.
     /// </summary>
     private static string[] _discoveryPhrases =>
-        DRANOTRA.Studio.Localization.LocalizationManager.CurrentLanguage == "en-US"
+        LocalizationManager.CurrentLanguage == "en-US"
             ? DiscoveryPhrasesEn : DiscoveryPhrasesPt;
 
     private static string[] _footerQuotes =>
-        DRANOTRA.Studio.Localization.LocalizationManager.CurrentLanguage == "en-US"
+        LocalizationManager.CurrentLanguage == "en-US"
             ? FooterQuotesEn : FooterQuotesPt;
     /// <summary>
     /// Each page instance builds its own repository and settings service rather than receiving
@@ -185,7 +186,7 @@ public partial class DashboardPage : Page
         // day-month order stays fixed whatever the language.
         LastScanText.Text       = lastScan.Count > 0
             ? $"{lastScan[0].ScannedAt:dd/MM/yyyy HH:mm}"
-            : DRANOTRA.Studio.Localization.LocalizationManager.Get("DB_LastScanNone");
+            : LocalizationManager.Get("DB_LastScanNone");
 
         // Icon active state
         SetIconActive(AssetsIconText,   totalAssets > 0);
@@ -202,8 +203,8 @@ public partial class DashboardPage : Page
         RenderLibraries(summaries);
 
         FooterStatusText.Text = totalAssets > 0
-            ? string.Format(DRANOTRA.Studio.Localization.LocalizationManager.Get("DB_FooterHasAssetsFormat"), totalAssets.ToString("N0"))
-            : DRANOTRA.Studio.Localization.LocalizationManager.Get("DB_FooterNoAssets");
+            ? string.Format(LocalizationManager.Get("DB_FooterHasAssetsFormat"), totalAssets.ToString("N0"))
+            : LocalizationManager.Get("DB_FooterNoAssets");
     }
 
     /// <summary>
@@ -223,10 +224,10 @@ public partial class DashboardPage : Page
     {
         // Cleared first because Loaded can run again, and the items would otherwise stack up.
         SystemStatusPanel.Children.Clear();
-        AddStatusItem(DRANOTRA.Studio.Localization.LocalizationManager.Get("DB_Status1"),    librariesConfiguradas, isFirst: true);
-        AddStatusItem(DRANOTRA.Studio.Localization.LocalizationManager.Get("DB_Status2"),     iaConfigurada,         isFirst: false);
-        AddStatusItem(DRANOTRA.Studio.Localization.LocalizationManager.Get("DB_Status3"),   bancoAtualizado,       isFirst: false);
-        AddStatusItem(DRANOTRA.Studio.Localization.LocalizationManager.Get("DB_Status4"),     maxIntegracaoAtiva,    isFirst: false);
+        AddStatusItem(LocalizationManager.Get("DB_Status1"),    librariesConfiguradas, isFirst: true);
+        AddStatusItem(LocalizationManager.Get("DB_Status2"),     iaConfigurada,         isFirst: false);
+        AddStatusItem(LocalizationManager.Get("DB_Status3"),   bancoAtualizado,       isFirst: false);
+        AddStatusItem(LocalizationManager.Get("DB_Status4"),     maxIntegracaoAtiva,    isFirst: false);
     }
 
     /// <summary>
@@ -312,7 +313,7 @@ public partial class DashboardPage : Page
             // {0} gets the grouped asset count and {1} the raw favourite count.
             var countTxt = new TextBlock
             {
-                Text              = string.Format(DRANOTRA.Studio.Localization.LocalizationManager.Get("DB_LibraryCountFormat"), s.AssetCount.ToString("N0"), s.FavoriteCount),
+                Text              = string.Format(LocalizationManager.Get("DB_LibraryCountFormat"), s.AssetCount.ToString("N0"), s.FavoriteCount),
                 Foreground        = (Brush)Application.Current.Resources["DranotraTextSecondaryBrush"],
                 VerticalAlignment = VerticalAlignment.Center,
             };

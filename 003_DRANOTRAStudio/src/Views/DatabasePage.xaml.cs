@@ -1,7 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using DRANOTRA.Core.Models;
 using DRANOTRA.Data.Repositories;
+using DRANOTRA.Studio.Localization;
 
 namespace DRANOTRA.Studio.Views;
 
@@ -38,18 +40,18 @@ public partial class DatabasePage : Page
         }).ToList();
 
         // This asset total is passed unformatted, unlike the "N0" totals on the dashboard.
-        FooterStatusText.Text = string.Format(DRANOTRA.Studio.Localization.LocalizationManager.Get("DBASE_FooterFormat"),
+        FooterStatusText.Text = string.Format(LocalizationManager.Get("DBASE_FooterFormat"),
             summaries.Sum(s => s.AssetCount), scanHistory.Count);
     }
 
-    private void RenderSummary(List<DRANOTRA.Core.Models.LibrarySummary> summaries)
+    private void RenderSummary(List<LibrarySummary> summaries)
     {
         SummaryPanel.Children.Clear();
         if (summaries.Count == 0)
         {
             SummaryPanel.Children.Add(new TextBlock
             {
-                Text       = DRANOTRA.Studio.Localization.LocalizationManager.Get("DBASE_NenhumDado"),
+                Text       = LocalizationManager.Get("DBASE_NenhumDado"),
                 Foreground = (Brush)Application.Current.Resources["DranotraTextSecondaryBrush"]
             });
             return;
@@ -58,22 +60,22 @@ public partial class DatabasePage : Page
         foreach (var s in summaries)
         {
             var sp = new StackPanel { Orientation = Orientation.Horizontal };
-            sp.Children.Add(new TextBlock { Text = "🗂", FontSize = 13, Margin = new Thickness(0,0,8,0), VerticalAlignment = System.Windows.VerticalAlignment.Center });
+            sp.Children.Add(new TextBlock { Text = "🗂", FontSize = 13, Margin = new Thickness(0,0,8,0), VerticalAlignment = VerticalAlignment.Center });
             sp.Children.Add(new TextBlock
             {
-                Text       = string.Format(DRANOTRA.Studio.Localization.LocalizationManager.Get("DBASE_SummaryFormat"), s.Library, s.AssetCount, s.FavoriteCount),
+                Text       = string.Format(LocalizationManager.Get("DBASE_SummaryFormat"), s.Library, s.AssetCount, s.FavoriteCount),
                 Foreground = (Brush)Application.Current.Resources["DranotraTextPrimaryBrush"],
-                VerticalAlignment = System.Windows.VerticalAlignment.Center
+                VerticalAlignment = VerticalAlignment.Center
             });
 
             SummaryPanel.Children.Add(new Border
             {
                 Background      = (Brush)Application.Current.Resources["DranotraSurfaceBrush"],
                 BorderBrush     = (Brush)Application.Current.Resources["DranotraBorderBrush"],
-                BorderThickness = new System.Windows.Thickness(1),
-                CornerRadius    = new System.Windows.CornerRadius(8),
-                Padding         = new System.Windows.Thickness(14, 8, 14, 8),
-                Margin          = new System.Windows.Thickness(0, 0, 12, 0),
+                BorderThickness = new Thickness(1),
+                CornerRadius    = new CornerRadius(8),
+                Padding         = new Thickness(14, 8, 14, 8),
+                Margin          = new Thickness(0, 0, 12, 0),
                 Child           = sp
             });
         }

@@ -6,6 +6,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
 using DRANOTRA.Core.AI;
 using DRANOTRA.Core.Interfaces;
 using DRANOTRA.Core.Logging;
@@ -135,12 +137,12 @@ public partial class SettingsPage : Page
         // The status reflects the saved key, not the one typed in the box, until Save is clicked.
         if (string.IsNullOrWhiteSpace(_settings.GeminiApiKey))
         {
-            AiTierStatusDot.Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(156, 156, 156)); // #9C9C9C
+            AiTierStatusDot.Fill = new SolidColorBrush(Color.FromRgb(156, 156, 156)); // #9C9C9C
             AiTierStatusText.Text = LocalizationManager.Get("SET_IAInativa");
             return;
         }
 
-        AiTierStatusDot.Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(46, 196, 90)); // #2EC45A
+        AiTierStatusDot.Fill = new SolidColorBrush(Color.FromRgb(46, 196, 90)); // #2EC45A
         AiTierStatusText.Text = _settings.IsGeminiKeyPaid
             ? LocalizationManager.Get("SET_IAAtivaPaga")
             : LocalizationManager.Get("SET_IAAtivaGratuita");
@@ -169,9 +171,9 @@ public partial class SettingsPage : Page
             Width = 200,
             Margin = new Thickness(0, 0, 10, 0),
             VerticalContentAlignment = VerticalAlignment.Center,
-            Background = (System.Windows.Media.Brush)Application.Current.Resources["DranotraSurfaceLightBrush"],
-            Foreground = (System.Windows.Media.Brush)Application.Current.Resources["DranotraTextPrimaryBrush"],
-            BorderBrush = (System.Windows.Media.Brush)Application.Current.Resources["DranotraBorderBrush"]
+            Background = (Brush)Application.Current.Resources["DranotraSurfaceLightBrush"],
+            Foreground = (Brush)Application.Current.Resources["DranotraTextPrimaryBrush"],
+            BorderBrush = (Brush)Application.Current.Resources["DranotraBorderBrush"]
         };
 
         var pathBox = new TextBox
@@ -179,9 +181,9 @@ public partial class SettingsPage : Page
             Text = path,
             Height = 36,
             VerticalContentAlignment = VerticalAlignment.Center,
-            Background = (System.Windows.Media.Brush)Application.Current.Resources["DranotraBackgroundBrush"],
-            Foreground = (System.Windows.Media.Brush)Application.Current.Resources["DranotraTextPrimaryBrush"],
-            BorderBrush = (System.Windows.Media.Brush)Application.Current.Resources["DranotraBorderBrush"]
+            Background = (Brush)Application.Current.Resources["DranotraBackgroundBrush"],
+            Foreground = (Brush)Application.Current.Resources["DranotraTextPrimaryBrush"],
+            BorderBrush = (Brush)Application.Current.Resources["DranotraBorderBrush"]
         };
 
         var browseButton = new Button
@@ -199,10 +201,10 @@ public partial class SettingsPage : Page
             Height = 36,
             Width = 36,
             Margin = new Thickness(6, 0, 0, 0),
-            Background = System.Windows.Media.Brushes.Transparent,
+            Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
-            Foreground = (System.Windows.Media.Brush)Application.Current.Resources["DranotraTextSecondaryBrush"],
-            Cursor = System.Windows.Input.Cursors.Hand
+            Foreground = (Brush)Application.Current.Resources["DranotraTextSecondaryBrush"],
+            Cursor = Cursors.Hand
         };
 
         var row = new Grid();
@@ -519,8 +521,8 @@ public partial class SettingsPage : Page
     {
         MaxInstallStatusText.Text = text;
         MaxInstallStatusText.Foreground = success
-            ? (System.Windows.Media.Brush)Application.Current.Resources["DranotraAccentBrush"]
-            : (System.Windows.Media.Brush)Application.Current.Resources["DranotraTextSecondaryBrush"];
+            ? (Brush)Application.Current.Resources["DranotraAccentBrush"]
+            : (Brush)Application.Current.Resources["DranotraTextSecondaryBrush"];
     }
 
     private void OpenMaxScriptFolder_Click(object sender, RoutedEventArgs e)
