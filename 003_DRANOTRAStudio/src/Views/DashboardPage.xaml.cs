@@ -16,12 +16,12 @@ public partial class DashboardPage : Page
     /// Re-read on every access, so a language switch takes effect at the next tick. The index
     /// counters are shared by both languages, and the modulo in RotatePhrases keeps them in range.
     /// </summary>
-    private static string[] _discoveryPhrases =>
-        LocalizationManager.CurrentLanguage == "en-US"
+    private static string[] DiscoveryPhrases =>
+        LocalizationManager.CurrentLanguage == LocalizationManager.English
             ? DiscoveryPhrasesEn : DiscoveryPhrasesPt;
 
-    private static string[] _footerQuotes =>
-        LocalizationManager.CurrentLanguage == "en-US"
+    private static string[] FooterQuotes =>
+        LocalizationManager.CurrentLanguage == LocalizationManager.English
             ? FooterQuotesEn : FooterQuotesPt;
     /// <summary>
     /// Each page instance builds its own repository and settings service rather than receiving
@@ -44,8 +44,8 @@ public partial class DashboardPage : Page
         InitializeComponent();
 
         // Index 0 matches the counters' starting value, so the first tick moves on to entry 1.
-        DiscoveryText.Text  = _discoveryPhrases[0];
-        FooterQuoteText.Text = _footerQuotes[0];
+        DiscoveryText.Text  = DiscoveryPhrases[0];
+        FooterQuoteText.Text = FooterQuotes[0];
 
         _rotationTimer.Tick += (_, _) => RotatePhrases();
 
@@ -76,20 +76,20 @@ public partial class DashboardPage : Page
     private void RotatePhrases()
     {
         // Discovery
-        if (_discoveryPhrases.Length > 1)
+        if (DiscoveryPhrases.Length > 1)
         {
             // The index wraps with modulo: with 20 phrases, 19 becomes 0. The Length > 1 guard
             // skips fading a single entry back to itself. Both footer arrays have one quote, so
             // the footer never changes.
-            _discoveryIndex = (_discoveryIndex + 1) % _discoveryPhrases.Length;
-            FadeSwapText(DiscoveryText, _discoveryPhrases[_discoveryIndex]);
+            _discoveryIndex = (_discoveryIndex + 1) % DiscoveryPhrases.Length;
+            FadeSwapText(DiscoveryText, DiscoveryPhrases[_discoveryIndex]);
         }
 
         // Footer quote
-        if (_footerQuotes.Length > 1)
+        if (FooterQuotes.Length > 1)
         {
-            _footerQuoteIndex = (_footerQuoteIndex + 1) % _footerQuotes.Length;
-            FadeSwapText(FooterQuoteText, _footerQuotes[_footerQuoteIndex]);
+            _footerQuoteIndex = (_footerQuoteIndex + 1) % FooterQuotes.Length;
+            FadeSwapText(FooterQuoteText, FooterQuotes[_footerQuoteIndex]);
         }
     }
 

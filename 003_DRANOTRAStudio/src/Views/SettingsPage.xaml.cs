@@ -104,7 +104,7 @@ public partial class SettingsPage : Page
         }
 
         // 0 = Portuguese, 1 = English
-        CmbLanguage.SelectedIndex = LocalizationManager.CurrentLanguage == "en-US" ? 1 : 0;
+        CmbLanguage.SelectedIndex = LocalizationManager.CurrentLanguage == LocalizationManager.English ? 1 : 0;
         UpdateAiTierStatus();
     }
 
@@ -117,7 +117,7 @@ public partial class SettingsPage : Page
             return;
         }
 
-        var language = CmbLanguage.SelectedIndex == 1 ? "en-US" : "pt-BR";
+        var language = CmbLanguage.SelectedIndex == 1 ? LocalizationManager.English : LocalizationManager.Portuguese;
         if (language == LocalizationManager.CurrentLanguage)
         {
             return;
@@ -387,7 +387,7 @@ public partial class SettingsPage : Page
 
         // The listener must sit in the same folder as the bridge script. The result is null if
         // either file is missing.
-        var listener = Path.Combine(Path.GetDirectoryName(bridge)!, "DRANOTRA_Listener.ms");
+        var listener = Path.Combine(Path.GetDirectoryName(bridge)!, MaxScriptInstaller.ListenerFileName);
         return File.Exists(listener) ? listener : null;
     }
 
@@ -458,7 +458,7 @@ public partial class SettingsPage : Page
         {
             AppLogService.Error("3ds Max", string.Format(LocalizationManager.Get("SET_LogFalhaGravarFormat"), failure.Target.StartupFolder, failure.Error));
             failures.Add(failure.Target.IsSystemFolder
-                ? string.Format(LocalizationManager.Get("SET_MaxCopiaSistemaFalhou"), Path.Combine(failure.Target.StartupFolder, "DRANOTRA_Listener.ms"))
+                ? string.Format(LocalizationManager.Get("SET_MaxCopiaSistemaFalhou"), Path.Combine(failure.Target.StartupFolder, MaxScriptInstaller.ListenerFileName))
                 : string.Format(LocalizationManager.Get("SET_MaxFalhouEm"), failure.Target.DisplayName, failure.Error));
         }
 
@@ -529,7 +529,7 @@ public partial class SettingsPage : Page
     {
         // This always opens the MaxScripts folder under the app directory, which is not
         // necessarily where FindListenerSource found the script.
-        var listenerPath = Path.Combine(AppContext.BaseDirectory, "MaxScripts", "DRANOTRA_Listener.ms");
+        var listenerPath = Path.Combine(AppContext.BaseDirectory, "MaxScripts", MaxScriptInstaller.ListenerFileName);
         if (File.Exists(listenerPath))
         {
             Process.Start("explorer.exe", $"/select,\"{listenerPath}\"");
