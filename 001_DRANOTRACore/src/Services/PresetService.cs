@@ -553,9 +553,5 @@ namespace DRANOTRA.Core.Services
                 SimilarSpecies = groups.Select(g => g.Label).ToList()
             };
         }
-
-        public PresetService()
-        {
-        }
     }
 }

@@ -220,7 +220,7 @@ namespace DRANOTRA.Studio.Views
                 }
                 else
                 {
-                    // Caso 2: só palavra-chave, sem imagem — pula a análise visual e vai direto à correspondência.
+                    // Só palavra-chave, sem imagem — pula a análise visual e vai direto à correspondência.
                     ShowTextOnlyAnalysis(keyword);
                 }
 
@@ -434,7 +434,7 @@ namespace DRANOTRA.Studio.Views
                 : LocalizationManager.Plural("AI_CorrespondenciasFormat", directMatches.Count);
             PlantsCountText.Visibility = Visibility.Visible;
 
-            // Caso 1: sugestões acompanhantes começam ocultas atrás de um botão. Só aparece se houver match.
+            // Sugestões acompanhantes começam ocultas atrás de um botão. Só aparece se houver match.
             if (companionMatches.Count > 0)
             {
                 foreach (Asset asset in companionMatches)
